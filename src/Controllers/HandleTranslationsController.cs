@@ -92,7 +92,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                 ClearCache();
             }
 
-            InitializeViewModel(model, contentPageIndex, pageIndex, string.Empty, showArchived);
+            InitializeViewModel(model, contentPageIndex, pageIndex, status, showArchived);
 
             return View("Index", model);
         }
@@ -322,9 +322,9 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
 
                     if (ModelState.IsValid)
                     {
-                        // One project is created per source language. The cache is cleared after
-                        // the first group that succeeds, so any later group reads empty publish
-                        // ids in SaveProject.
+                        // One project is created per source language. The cache is cleared once
+                        // every group has read its publish ids in SaveProject.
+                        var saved = false;
                         foreach (var translations in selectedRows.GroupBy(t => t.SourceLanguage))
                         {
                             List<string> errors = SaveProject(viewModel, translations.ToList());
@@ -338,8 +338,12 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                             }
                             else
                             {
-                                ClearCache();
+                                saved = true;
                             }
+                        }
+                        if (saved)
+                        {
+                            ClearCache();
                         }
                     }
                 }

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using System.Web.Mvc.Routing;
 using System.Web.Routing;
 using EPiServer.Core;
-using EPiServer.Data;
 using EPiServer.Editor;
 using EPiServer.Framework;
 using EPiServer.Framework.Initialization;
@@ -14,10 +13,11 @@ using EPiServer.Framework.Localization;
 using EPiServer.Framework.Localization.XmlResources;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell;
-using EPiServer.Shell.Modules;
 using EPiServer.Web;
-using EPiServer.Web.Mvc;
+using Aldalix.AutoConnect.Core.Services;
+using Aldalix.AutoConnect.Core.Services.Contracts;
 using Aldalix.AutoConnect.Episerver11.Log;
+using Aldalix.AutoConnect.Episerver11.Settings;
 
 namespace Aldalix.AutoConnect.Episerver11.Initialization
 {
@@ -40,8 +40,18 @@ namespace Aldalix.AutoConnect.Episerver11.Initialization
 
     [InitializableModule]
     [ModuleDependency(typeof(EPiServer.Web.InitializationModule))]
-    public class InitializeAldalixAutoConnect : IInitializableModule
+    public class InitializeAldalixAutoConnect : IConfigurableModule
     {
+        /// <summary>
+        /// The data and error-log stores live under the settings' DatabasePath, read when each
+        /// store is first used.
+        /// </summary>
+        public void ConfigureContainer(ServiceConfigurationContext context)
+        {
+            context.Services.AddSingleton<ITranslationDataService>(locator => new TranslationDataService(AldalixTranslationSettings.Instance.DatabasePath));
+            context.Services.AddSingleton<IErrorMessageService>(locator => new ErrorMessageService(AldalixTranslationSettings.Instance.DatabasePath));
+        }
+
         public void Initialize(InitializationEngine context)
         {
             // Attribute routes are mapped here so that the module's controller routes are

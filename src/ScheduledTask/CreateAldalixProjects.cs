@@ -76,9 +76,8 @@ namespace Aldalix.AutoConnect.Episerver11.ScheduledTask
 
             ProcessExistingProjects();
 
-            // Both lists are joined with "<br />", but no separator is placed between the two
-            // groups, so the last success message and the first error message run together.
-            return string.Join("<br />", _messages) + string.Join("<br />", _errorMessages);
+            // Success messages first, then error messages, all separated by "<br />".
+            return string.Join("<br />", _messages.Concat(_errorMessages));
         }
 
         private void ProcessExistingProjects()
