@@ -27,7 +27,7 @@ namespace Example
         private static readonly LocalizationService Localization = ServiceLocator.Current.GetInstance<LocalizationService>();
         private static readonly IContentRepository Repository = ServiceLocator.Current.GetInstance<IContentRepository>();
 
-        [Route("")]
+        [Route("host")]
         public ActionResult Index()
         {
             return Page("Example host", "<ul><li><a href=\"/host/edit\">Edit view</a></li><li><a href=\"/host/admin\">Admin menu</a></li>" +
@@ -205,7 +205,7 @@ namespace Example
 
         private ContentResult Page(string title, string body)
         {
-            return Content("<!DOCTYPE html><html><head><meta charset=\"utf-8\"/><title>" + title + "</title><style>body{font-family:sans-serif}th{text-align:left;padding-right:1em}</style></head><body><p><a href=\"/\">Example host</a></p><h1>" +
+            return Content("<!DOCTYPE html><html><head><meta charset=\"utf-8\"/><title>" + title + "</title><style>body{font-family:sans-serif}th{text-align:left;padding-right:1em}</style></head><body><p><a href=\"/host\">Example host</a></p><h1>" +
                 title + "</h1>" + body + "</body></html>", "text/html");
         }
     }

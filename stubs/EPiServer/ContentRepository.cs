@@ -11,31 +11,18 @@ using EPiServer.Security;
 
 namespace EPiServer.DataAccess
 {
-    [Flags]
     public enum SaveAction
     {
-        Default = 0,
         Save = 1,
-        CheckIn = 2,
-        Publish = 3,
-        ActionMask = 0xFF,
-        ForceNewVersion = 0x100
+        Publish = 3
     }
 }
 
 namespace EPiServer.Security
 {
-    [Flags]
     public enum AccessLevel
     {
-        NoAccess = 0,
-        Read = 1,
-        Create = 2,
-        Edit = 4,
-        Delete = 8,
-        Publish = 16,
-        Administer = 32,
-        FullAccess = 63
+        NoAccess
     }
 }
 
@@ -46,8 +33,6 @@ namespace EPiServer.DataAbstraction
         public ContentReference ContentLink { get; set; }
         public string LanguageBranch { get; set; }
         public VersionStatus Status { get; set; }
-        public string Name { get; set; }
-        public bool IsMasterLanguageBranch { get; set; }
         public bool IsCommonDraft { get; set; }
     }
 }
@@ -76,10 +61,8 @@ namespace EPiServer
 
     public static class ContentRepositoryExtensions
     {
-        public static ContentReference Publish(this IContentRepository repository, IContent content, AccessLevel access)
-        {
-            return repository.Save(content, SaveAction.Publish, access);
-        }
+        public static ContentReference Publish(this IContentRepository repository, IContent content, AccessLevel access) =>
+            repository.Save(content, SaveAction.Publish, access);
     }
 
     public static class CacheManager
@@ -93,20 +76,18 @@ namespace EPiServer
         public static void Remove(string key) => Items.TryRemove(key, out _);
     }
 
-    // Content per ID as a list of versions, each in one language. Every Save adds a version with a new WorkID,
-    // published or draft; the first language saved is the master language. Loads return read-only copies: the
-    // published version of the language, else its latest, else the master's.
+    // Per content ID a list of versions, each in one language; every Save adds one (published or draft) and the
+    // first language saved is the master. Loads give read-only copies of the language's published version, else
+    // its latest, else the master's.
     public class InMemoryContentRepository : IContentRepository, IContentVersionRepository
     {
         private readonly Dictionary<int, Entry> _entries = new Dictionary<int, Entry>();
-        private int _lastId;
         private int _lastWorkId;
 
         private class Entry
         {
             public int Id;
             public string Master;
-            public Guid Guid;
             public ContentReference ParentLink;
             public readonly List<Version> Versions = new List<Version>();
         }
@@ -125,44 +106,25 @@ namespace EPiServer
             var data = (ContentData)content;
             if (data.IsReadOnly)
             {
-                throw new NotSupportedException("Cannot save read-only content; use CreateWritableClone() first.");
+                throw new NotSupportedException("Read-only content; use CreateWritableClone() first.");
             }
             lock (_entries)
             {
-                Entry entry;
-                if (ContentReference.IsNullOrEmpty(content.ContentLink))
-                {
-                    entry = new Entry { Id = ++_lastId, Guid = content.ContentGuid == Guid.Empty ? Guid.NewGuid() : content.ContentGuid };
-                    _entries.Add(entry.Id, entry);
-                }
-                else
-                {
-                    entry = Find(content.ContentLink);
-                }
+                var entry = ContentReference.IsNullOrEmpty(content.ContentLink) ? new Entry { Id = _entries.Count + 1 } : Find(content.ContentLink);
+                _entries[entry.Id] = entry;
                 var language = data.Language?.Name ?? entry.Master ?? "en";
                 entry.Master = entry.Master ?? language;
-                entry.ParentLink = content.ParentLink ?? ContentReference.EmptyReference;
-                var kind = action & SaveAction.ActionMask;
-                var version = new Version
+                entry.ParentLink = data.ParentLink;
+                var status = action == SaveAction.Publish ? VersionStatus.Published : VersionStatus.CheckedOut;
+                foreach (var previous in entry.Versions.Where(v => v.Language == language && v.Status == status && status == VersionStatus.Published))
                 {
-                    WorkId = ++_lastWorkId,
-                    Language = language,
-                    Status = kind == SaveAction.Publish ? VersionStatus.Published : kind == SaveAction.CheckIn ? VersionStatus.CheckedIn : VersionStatus.CheckedOut
-                };
-                if (version.Status == VersionStatus.Published)
-                {
-                    foreach (var previous in entry.Versions.Where(v => v.Language == language && v.Status == VersionStatus.Published))
-                    {
-                        previous.Status = VersionStatus.PreviouslyPublished;
-                    }
+                    previous.Status = VersionStatus.PreviouslyPublished;
                 }
-                content.ContentLink = new ContentReference(entry.Id, version.WorkId);
-                content.ContentGuid = entry.Guid;
-                version.Data = data.CreateWritableClone();
-                version.Data.ParentLink = entry.ParentLink;
-                version.Data.Language = CultureInfo.GetCultureInfo(language);
-                version.Data.MakeReadOnly();
-                entry.Versions.Add(version);
+                content.ContentLink = new ContentReference(entry.Id, ++_lastWorkId);
+                var copy = data.CreateWritableClone();
+                copy.Language = CultureInfo.GetCultureInfo(language);
+                copy.MakeReadOnly();
+                entry.Versions.Add(new Version { WorkId = _lastWorkId, Language = language, Data = copy, Status = status });
                 return content.ContentLink;
             }
         }
@@ -194,14 +156,9 @@ namespace EPiServer
             lock (_entries)
             {
                 var result = new List<ContentReference>();
-                var queue = new Queue<int>(new[] { contentLink.ID });
-                while (queue.Count > 0)
+                for (var i = -1; i < result.Count; i++)
                 {
-                    foreach (var child in Children(queue.Dequeue()).Where(c => c.Id != contentLink.ID && result.All(r => r.ID != c.Id)))
-                    {
-                        result.Add(new ContentReference(child.Id));
-                        queue.Enqueue(child.Id);
-                    }
+                    result.AddRange(Children(i < 0 ? contentLink.ID : result[i].ID).Select(e => new ContentReference(e.Id)));
                 }
                 return result;
             }
@@ -213,7 +170,7 @@ namespace EPiServer
             lock (_entries)
             {
                 var entry = Find(contentLink);
-                var branch = Materialize(entry, Current(entry, entry.Master), false).CreateWritableClone();
+                var branch = Current(entry, entry.Master).Data.CreateWritableClone();
                 branch.ContentLink = new ContentReference(entry.Id);
                 branch.Language = selector.Language;
                 foreach (var property in branch.Property.Where(p => p.IsLanguageSpecific))
@@ -228,14 +185,11 @@ namespace EPiServer
         {
             lock (_entries)
             {
-                var entry = Find(contentLink);
-                return entry.Versions.Select(v => new ContentVersion
+                return Find(contentLink).Versions.Select(v => new ContentVersion
                 {
-                    ContentLink = new ContentReference(entry.Id, v.WorkId),
+                    ContentLink = new ContentReference(contentLink.ID, v.WorkId),
                     LanguageBranch = v.Language,
                     Status = v.Status,
-                    Name = v.Data.Name,
-                    IsMasterLanguageBranch = v.Language == entry.Master,
                     IsCommonDraft = v.CommonDraft
                 }).ToList();
             }
@@ -245,35 +199,24 @@ namespace EPiServer
         {
             lock (_entries)
             {
-                var version = Find(contentLink).Versions.FirstOrDefault(v => v.WorkId == contentLink.WorkID);
-                foreach (var other in Find(contentLink).Versions.Where(v => version != null && v.Language == version.Language))
+                var versions = Find(contentLink).Versions;
+                var draft = versions.FirstOrDefault(v => v.WorkId == contentLink.WorkID);
+                foreach (var version in versions.Where(v => v.Language == draft?.Language))
                 {
-                    other.CommonDraft = other == version;
+                    version.CommonDraft = version == draft;
                 }
             }
         }
 
-        private Entry Find(ContentReference contentLink)
-        {
-            if (ContentReference.IsNullOrEmpty(contentLink) || !_entries.TryGetValue(contentLink.ID, out var entry))
-            {
-                throw new ContentNotFoundException(contentLink);
-            }
-            return entry;
-        }
+        private Entry Find(ContentReference contentLink) =>
+            !ContentReference.IsNullOrEmpty(contentLink) && _entries.TryGetValue(contentLink.ID, out var entry) ? entry : throw new ContentNotFoundException(contentLink);
 
-        private IEnumerable<Entry> Children(int parentId)
-        {
-            return _entries.Values.Where(e => e.ParentLink.ID == parentId && e.Id != parentId).OrderBy(e => e.Id);
-        }
+        private IEnumerable<Entry> Children(int parentId) => _entries.Values.Where(e => e.ParentLink.ID == parentId).OrderBy(e => e.Id);
 
         private static Version Current(Entry entry, string language)
         {
-            if (language == null || entry.Versions.All(v => v.Language != language))
-            {
-                language = entry.Master;
-            }
             var versions = entry.Versions.Where(v => v.Language == language).ToList();
+            versions = versions.Count > 0 ? versions : entry.Versions.Where(v => v.Language == entry.Master).ToList();
             return versions.LastOrDefault(v => v.Status == VersionStatus.Published) ?? versions.Last();
         }
 
@@ -286,8 +229,7 @@ namespace EPiServer
             {
                 content.ContentLink = new ContentReference(entry.Id);
             }
-            content.MasterLanguage = CultureInfo.GetCultureInfo(entry.Master);
-            content.ExistingLanguages = entry.Versions.Select(v => v.Language).Distinct().Select(CultureInfo.GetCultureInfo).ToList();
+            content.ExistingLanguages = entry.Versions.Select(v => CultureInfo.GetCultureInfo(v.Language)).Distinct().ToList();
             if (version.Language != entry.Master)
             {
                 foreach (var shared in Current(entry, entry.Master).Data.Property.Where(p => !p.IsLanguageSpecific))

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using EPiServer.SpecializedProperties;
 
 namespace EPiServer.Core
 {
@@ -17,39 +16,23 @@ namespace EPiServer.Core
     {
         string Name { get; set; }
         ContentReference ContentLink { get; set; }
-        ContentReference ParentLink { get; set; }
-        Guid ContentGuid { get; set; }
         int ContentTypeID { get; set; }
         IEnumerable<CultureInfo> ExistingLanguages { get; }
     }
 
     public interface ILocalizable
     {
-        CultureInfo Language { get; set; }
-        CultureInfo MasterLanguage { get; set; }
-        IEnumerable<CultureInfo> ExistingLanguages { get; set; }
-    }
-
-    public interface IReadOnly<out T>
-    {
-        bool IsReadOnly { get; }
-        void MakeReadOnly();
-        T CreateWritableClone();
     }
 
     public enum VersionStatus
     {
-        NotCreated,
-        Rejected,
         CheckedOut,
-        CheckedIn,
         PreviouslyPublished,
         Published
     }
 
-    // Shared base of pages, blocks and basic content. Content handed out by the loader is read-only: Name and
-    // property values can only be changed on a CreateWritableClone() copy.
-    public abstract class ContentData : IContentData, IReadOnly<ContentData>
+    // Content from the loader is read-only: Name and property values change only on a CreateWritableClone() copy.
+    public abstract class ContentData : IContentData
     {
         private string _name;
         private CultureInfo _language;
@@ -57,33 +40,20 @@ namespace EPiServer.Core
         public PropertyDataCollection Property { get; private set; } = new PropertyDataCollection();
         public ContentReference ContentLink { get; set; } = ContentReference.EmptyReference;
         public ContentReference ParentLink { get; set; } = ContentReference.EmptyReference;
-        public Guid ContentGuid { get; set; }
         public int ContentTypeID { get; set; }
-        public CultureInfo MasterLanguage { get; set; }
         public IEnumerable<CultureInfo> ExistingLanguages { get; set; } = new List<CultureInfo>();
         public bool IsReadOnly { get; private set; }
 
         public string Name
         {
             get => _name;
-            set
-            {
-                if (IsReadOnly)
-                {
-                    throw new NotSupportedException("The content is read-only; use CreateWritableClone() to change it.");
-                }
-                _name = value;
-            }
+            set => _name = IsReadOnly ? throw new NotSupportedException("Read-only content; use CreateWritableClone().") : value;
         }
 
         public CultureInfo Language
         {
             get => _language;
-            set
-            {
-                _language = value;
-                Property.LanguageBranch = value?.Name;
-            }
+            set => Property.LanguageBranch = (_language = value)?.Name;
         }
 
         public void MakeReadOnly()
@@ -95,12 +65,11 @@ namespace EPiServer.Core
             }
         }
 
-        public virtual ContentData CreateWritableClone()
+        public ContentData CreateWritableClone()
         {
             var clone = (ContentData)MemberwiseClone();
             clone.IsReadOnly = false;
             clone.Property = Property.Copy();
-            clone.ExistingLanguages = ExistingLanguages.ToList();
             return clone;
         }
     }
@@ -122,25 +91,16 @@ namespace EPiServer.Core
         private object _value;
         private Type _valueType;
 
-        public PropertyData()
-        {
-        }
-
         public PropertyData(string name, object value)
         {
             Name = name;
             Value = value;
         }
 
-        public PropertyData(string name, Type valueType, object value) : this(name, value)
-        {
-            _valueType = valueType ?? _valueType;
-        }
-
         public string Name { get; set; }
         public int PropertyDefinitionID { get; set; }
         public bool IsLanguageSpecific { get; set; }
-        public bool IsPropertyData { get; set; } = true;
+        public bool IsPropertyData => true;
         public bool IsReadOnly { get; private set; }
 
         public object Value
@@ -150,19 +110,15 @@ namespace EPiServer.Core
             {
                 if (IsReadOnly)
                 {
-                    throw new NotSupportedException("Property '" + Name + "' is read-only; use CreateWritableClone() on the content.");
+                    throw new NotSupportedException("Read-only property; use CreateWritableClone() on the content.");
                 }
                 _value = value;
                 _valueType = _valueType ?? value?.GetType();
             }
         }
 
-        // The declared type, else the type of the first non-null value (kept when the value is cleared).
-        public Type PropertyValueType
-        {
-            get => _valueType ?? typeof(object);
-            set => _valueType = value;
-        }
+        // The type of the first non-null value, kept when the value is cleared.
+        public Type PropertyValueType => _valueType ?? typeof(object);
 
         public void MakeReadOnly()
         {
@@ -170,57 +126,35 @@ namespace EPiServer.Core
             (_value as ContentData)?.MakeReadOnly();
         }
 
-        // Mutable values are deep-copied; strings and XhtmlString are shared as immutable.
+        // Content areas and local blocks are copied; other values are shared.
         public PropertyData Copy()
         {
             var copy = (PropertyData)MemberwiseClone();
             copy.IsReadOnly = false;
-            switch (_value)
-            {
-                case string[] array:
-                    copy._value = array.Clone();
-                    break;
-                case LinkItemCollection links:
-                    copy._value = new LinkItemCollection(links.Select(l => l.Clone()));
-                    break;
-                case ContentArea area:
-                    copy._value = area.CreateWritableClone();
-                    break;
-                case ContentData block:
-                    copy._value = block.CreateWritableClone();
-                    break;
-            }
+            copy._value = (object)(_value as ContentArea)?.CreateWritableClone() ?? (_value as ContentData)?.CreateWritableClone() ?? _value;
             return copy;
         }
-
-        public override string ToString() => _value?.ToString() ?? string.Empty;
     }
 
     public class PropertyDataCollection : IEnumerable<PropertyData>
     {
-        private readonly List<PropertyData> _items = new List<PropertyData>();
+        private List<PropertyData> _items = new List<PropertyData>();
 
         public string LanguageBranch { get; set; }
 
-        public PropertyData this[string name] =>
-            _items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        public PropertyData this[string name] => _items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public void Add(PropertyData property) => _items.Add(property);
 
-        public PropertyDataCollection Copy()
-        {
-            var copy = new PropertyDataCollection { LanguageBranch = LanguageBranch };
-            copy._items.AddRange(_items.Select(p => p.Copy()));
-            return copy;
-        }
+        public PropertyDataCollection Copy() => new PropertyDataCollection { LanguageBranch = LanguageBranch, _items = _items.Select(p => p.Copy()).ToList() };
 
         public IEnumerator<PropertyData> GetEnumerator() => _items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    // ID plus optional WorkID (a version); parses and prints "5" and "5_12". Equal by ID and WorkID.
-    public class ContentReference : IEquatable<ContentReference>
+    // ID plus optional WorkID (a version); parses and prints "5" and "5_12".
+    public class ContentReference
     {
         public static readonly ContentReference EmptyReference = new ContentReference(0);
 
@@ -232,12 +166,9 @@ namespace EPiServer.Core
 
         public ContentReference(string complexReference)
         {
-            var parts = (complexReference ?? string.Empty).Trim().Split('_');
-            if (parts[0].Length > 0)
-            {
-                ID = int.Parse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture);
-                WorkID = parts.Length > 1 && parts[1].Length > 0 ? int.Parse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture) : 0;
-            }
+            var parts = (complexReference ?? "").Trim().Split('_');
+            ID = parts[0] == "" ? 0 : int.Parse(parts[0], CultureInfo.InvariantCulture);
+            WorkID = parts.Length > 1 && parts[1] != "" ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 0;
         }
 
         public int ID { get; }
@@ -246,12 +177,6 @@ namespace EPiServer.Core
         public static bool IsNullOrEmpty(ContentReference contentLink) => contentLink == null || contentLink.ID == 0;
 
         public ContentReference ToReferenceWithoutVersion() => new ContentReference(ID);
-
-        public bool Equals(ContentReference other) => other != null && other.ID == ID && other.WorkID == WorkID;
-
-        public override bool Equals(object obj) => Equals(obj as ContentReference);
-
-        public override int GetHashCode() => ID * 397 ^ WorkID;
 
         public override string ToString() => WorkID > 0 ? ID + "_" + WorkID : ID.ToString(CultureInfo.InvariantCulture);
     }
@@ -263,28 +188,22 @@ namespace EPiServer.Core
 
     public class LanguageSelector : ILanguageSelector
     {
+        private readonly string _languageBranch;
+
         public LanguageSelector(string languageBranch)
         {
-            LanguageBranch = languageBranch;
+            _languageBranch = languageBranch;
         }
 
-        public string LanguageBranch { get; }
-        public CultureInfo Language => string.IsNullOrEmpty(LanguageBranch) ? null : CultureInfo.GetCultureInfo(LanguageBranch);
+        public CultureInfo Language => string.IsNullOrEmpty(_languageBranch) ? null : CultureInfo.GetCultureInfo(_languageBranch);
     }
 
     public class ContentArea
     {
-        public IList<ContentAreaItem> Items { get; } = new List<ContentAreaItem>();
+        public IList<ContentAreaItem> Items { get; private set; } = new List<ContentAreaItem>();
 
-        public ContentArea CreateWritableClone()
-        {
-            var clone = new ContentArea();
-            foreach (var item in Items)
-            {
-                clone.Items.Add(new ContentAreaItem { ContentLink = item.ContentLink });
-            }
-            return clone;
-        }
+        public ContentArea CreateWritableClone() =>
+            new ContentArea { Items = Items.Select(i => new ContentAreaItem { ContentLink = i.ContentLink }).ToList() };
     }
 
     public class ContentAreaItem
@@ -294,8 +213,7 @@ namespace EPiServer.Core
 
     public class ContentNotFoundException : Exception
     {
-        public ContentNotFoundException(ContentReference contentLink)
-            : base("Content with id " + contentLink + " was not found")
+        public ContentNotFoundException(ContentReference contentLink) : base("Content with id " + contentLink + " was not found")
         {
         }
     }

@@ -8,12 +8,10 @@ using EPiServer.ServiceLocation;
 
 namespace EPiServer.Framework
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class InitializableModuleAttribute : Attribute
     {
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class ModuleDependencyAttribute : Attribute
     {
         public ModuleDependencyAttribute(params Type[] dependencies)
@@ -27,103 +25,65 @@ namespace EPiServer.Framework
     public interface IInitializableModule
     {
         void Initialize(InitializationEngine context);
-        void Uninitialize(InitializationEngine context);
     }
 }
 
 namespace EPiServer.Framework.Initialization
 {
-    // Finds [InitializableModule] classes in the given assemblies (and this stub assembly), orders them by
-    // [ModuleDependency], registers [ServiceConfiguration] classes, lets IConfigurableModule fill the
-    // container, sets ServiceLocator.Current and then initializes every module in order.
+    // Scans the given assemblies that reference this one (and this one): registers [ServiceConfiguration] classes,
+    // orders the [InitializableModule] classes by [ModuleDependency], lets IConfigurable modules fill the
+    // container, sets ServiceLocator.Current and initializes the modules in order.
     public class InitializationEngine
     {
-        private readonly List<Assembly> _assemblies;
-        private List<IInitializableModule> _modules = new List<IInitializableModule>();
+        private readonly ServiceContainer _container = new ServiceContainer();
+        private readonly List<Type> _types;
 
         public InitializationEngine(IEnumerable<Assembly> assemblies)
         {
-            // Only this assembly and assemblies that reference it can hold modules or service classes.
             var self = typeof(InitializationEngine).Assembly;
-            _assemblies = assemblies.Where(a => a.GetReferencedAssemblies().Any(n => n.Name == self.GetName().Name))
-                .Concat(new[] { self }).Distinct().ToList();
-            Container = new ServiceContainer();
-            Locate = new ServiceLocationHelper(Container);
+            _types = assemblies.Where(a => a.GetReferencedAssemblies().Any(n => n.Name == self.GetName().Name))
+                .Concat(new[] { self }).Distinct().SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract).ToList();
+            Locate = new ServiceLocationHelper(_container);
         }
 
-        public ServiceContainer Container { get; }
         public ServiceLocationHelper Locate { get; }
 
         public void Initialize()
         {
-            var types = _assemblies.SelectMany(GetTypes).ToList();
-            foreach (var type in types.Where(t => t.IsClass && !t.IsAbstract))
+            foreach (var type in _types)
             {
                 foreach (var attribute in type.GetCustomAttributes<ServiceConfigurationAttribute>())
                 {
-                    Container.Add(attribute.ServiceType ?? type, l => ServiceContainer.Create(l, type), attribute.Lifecycle);
+                    _container.Add(attribute.ServiceType, l => Activator.CreateInstance(type), ServiceInstanceScope.Transient);
                 }
             }
-
             var ordered = new List<Type>();
-            foreach (var type in types.Where(IsModule))
+            foreach (var type in _types.Where(t => t.GetCustomAttribute<InitializableModuleAttribute>() != null))
             {
-                AddInOrder(type, ordered, new HashSet<Type>());
+                AddInOrder(type, ordered);
             }
-            _modules = ordered.Select(t => (IInitializableModule)Activator.CreateInstance(t)).ToList();
-
-            var context = new ServiceConfigurationContext(Container);
-            foreach (var module in _modules.OfType<IConfigurableModule>())
+            var modules = ordered.Select(t => (IInitializableModule)Activator.CreateInstance(t)).ToList();
+            foreach (var module in modules.OfType<IConfigurableModule>())
             {
-                module.ConfigureContainer(context);
+                module.ConfigureContainer(new ServiceConfigurationContext(_container));
             }
-            ServiceLocator.SetLocator(Container);
-            foreach (var module in _modules)
+            ServiceLocator.Current = _container;
+            foreach (var module in modules)
             {
                 module.Initialize(this);
             }
         }
 
-        public void Uninitialize()
+        // Depth-first: a module's dependencies come before it.
+        private static void AddInOrder(Type type, List<Type> ordered)
         {
-            foreach (var module in Enumerable.Reverse(_modules))
+            if (!ordered.Contains(type))
             {
-                module.Uninitialize(this);
-            }
-        }
-
-        private static bool IsModule(Type type)
-        {
-            return type.IsClass && !type.IsAbstract && typeof(IInitializableModule).IsAssignableFrom(type)
-                   && type.GetCustomAttribute<InitializableModuleAttribute>() != null;
-        }
-
-        // Depth-first: a module's dependencies (also from unscanned assemblies) come before it.
-        private static void AddInOrder(Type type, List<Type> ordered, HashSet<Type> visiting)
-        {
-            if (ordered.Contains(type) || !visiting.Add(type))
-            {
-                return;
-            }
-            foreach (var dependency in type.GetCustomAttributes<ModuleDependencyAttribute>().SelectMany(a => a.Dependencies))
-            {
-                if (IsModule(dependency))
+                foreach (var dependency in type.GetCustomAttributes<ModuleDependencyAttribute>().SelectMany(a => a.Dependencies))
                 {
-                    AddInOrder(dependency, ordered, visiting);
+                    AddInOrder(dependency, ordered);
                 }
-            }
-            ordered.Add(type);
-        }
-
-        private static IEnumerable<Type> GetTypes(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                return e.Types.Where(t => t != null);
+                ordered.Add(type);
             }
         }
     }
@@ -133,13 +93,13 @@ namespace EPiServer.Framework.Configuration
 {
     public class EPiServerFrameworkSection
     {
-        public static EPiServerFrameworkSection Instance { get; set; } = new EPiServerFrameworkSection();
+        public static EPiServerFrameworkSection Instance { get; } = new EPiServerFrameworkSection();
 
-        public AppDataElement AppData { get; set; } = new AppDataElement();
+        public AppDataElement AppData { get; } = new AppDataElement();
     }
 
     public class AppDataElement
     {
-        public string BasePath { get; set; } = "App_Data";
+        public string BasePath => "App_Data";
     }
 }

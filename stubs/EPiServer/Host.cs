@@ -10,54 +10,39 @@ using EPiServer.ServiceLocation;
 
 namespace EPiServer.Web
 {
-    // The host's module: registers the in-memory services as singletons unless already registered; one
-    // InMemoryContentRepository serves IContentLoader, IContentRepository and IContentVersionRepository.
+    // The host's module: registers the in-memory services as singletons; one InMemoryContentRepository serves
+    // IContentLoader, IContentRepository and IContentVersionRepository.
     [InitializableModule]
     public class InitializationModule : IConfigurableModule
     {
         public void ConfigureContainer(ServiceConfigurationContext context)
         {
             var services = context.Services;
-            if (!services.Contains(typeof(InMemoryContentRepository)))
-            {
-                services.AddSingleton<InMemoryContentRepository, InMemoryContentRepository>();
-            }
-            AddIfMissing<IContentLoader>(services, l => l.GetInstance<InMemoryContentRepository>());
-            AddIfMissing<IContentRepository>(services, l => l.GetInstance<InMemoryContentRepository>());
-            AddIfMissing<IContentVersionRepository>(services, l => l.GetInstance<InMemoryContentRepository>());
-            AddIfMissing<ILanguageBranchRepository>(services, l => new InMemoryLanguageBranchRepository());
-            AddIfMissing<IContentLanguageSettingsHandler>(services, l => new InMemoryContentLanguageSettingsHandler());
-            AddIfMissing<IPropertyDefinitionRepository>(services, l => new InMemoryPropertyDefinitionRepository());
-            AddIfMissing<ITabDefinitionRepository>(services, l => new InMemoryTabDefinitionRepository());
-            AddIfMissing<IContentTypeRepository>(services, l => new InMemoryContentTypeRepository());
-            AddIfMissing<LocalizationService>(services, l => new ProviderBasedLocalizationService());
-            AddIfMissing<INotifier>(services, l => new EmptyNotifier());
+            var content = new InMemoryContentRepository();
+            services.AddSingleton<IContentLoader>(l => content);
+            services.AddSingleton<IContentRepository>(l => content);
+            services.AddSingleton<IContentVersionRepository>(l => content);
+            services.AddSingleton<ILanguageBranchRepository>(l => new InMemoryRepository());
+            services.AddSingleton<IContentLanguageSettingsHandler>(l => new InMemoryRepository());
+            services.AddSingleton<IPropertyDefinitionRepository>(l => new InMemoryRepository());
+            services.AddSingleton<ITabDefinitionRepository>(l => new InMemoryRepository());
+            services.AddSingleton<IContentTypeRepository>(l => new InMemoryRepository());
+            services.AddSingleton<LocalizationService>(l => new ProviderBasedLocalizationService());
+            services.AddSingleton<INotifier>(l => new Notifier());
         }
 
         public void Initialize(InitializationEngine context)
         {
         }
 
-        public void Uninitialize(InitializationEngine context)
-        {
-        }
-
-        private static void AddIfMissing<T>(IServiceConfigurationProvider services, Func<IServiceLocator, T> factory)
-        {
-            if (!services.Contains(typeof(T)))
-            {
-                services.AddSingleton(factory);
-            }
-        }
-
-        private class EmptyNotifier : INotifier
+        private class Notifier : INotifier
         {
         }
     }
 
     public class SiteDefinition
     {
-        public static SiteDefinition Current { get; set; } = new SiteDefinition();
+        public static SiteDefinition Current { get; } = new SiteDefinition();
 
         public Uri SiteUrl { get; set; }
     }
@@ -74,10 +59,10 @@ namespace EPiServer.Personalization
 {
     public class EPiServerProfile
     {
-        // Set by the host (for example per request); null when nobody is signed in.
-        public static EPiServerProfile Current { get; set; }
+        // Nobody is signed in to a profile in the stand-in.
+        public static EPiServerProfile Current => null;
 
-        public string Language { get; set; }
+        public string Language { get; }
     }
 }
 
@@ -85,10 +70,8 @@ namespace EPiServer.Editor
 {
     public static class PageEditing
     {
-        public static string CmsUiPath { get; set; } = "/episerver/cms/";
-
         public static string GetEditUrlForLanguage(ContentReference contentLink, string language) =>
-            CmsUiPath + "?language=" + Uri.EscapeDataString(language ?? string.Empty) + "#context=epi.cms.contentdata:///" + contentLink;
+            "/episerver/cms/?language=" + Uri.EscapeDataString(language ?? "") + "#context=epi.cms.contentdata:///" + contentLink;
     }
 }
 
@@ -102,11 +85,9 @@ namespace EPiServer.Shell
         public string ControllerType { get; set; }
         public string ViewType { get; set; }
         public string IconClass { get; set; }
-        public virtual Type ForType => typeof(object);
     }
 
     public class ViewConfiguration<T> : ViewConfiguration
     {
-        public override Type ForType => typeof(T);
     }
 }

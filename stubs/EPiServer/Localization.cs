@@ -7,44 +7,27 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using EPiServer.ServiceLocation;
 
 namespace EPiServer.Framework.Localization
 {
-    // Looks a key such as "/Translations/ContentView/Heading" up for the culture, its parent cultures and then
-    // the fallback culture; a missing key gives "[Missing text '/key' for 'English']".
+    // Looks a key such as "/Translations/ContentView/Heading" up for the UI culture, its parent cultures and then
+    // "en"; a missing key gives "[Missing text '/key' for 'English']".
     public abstract class LocalizationService
     {
-        public static LocalizationService Current => ServiceLocator.Current.GetInstance<LocalizationService>();
-
-        public CultureInfo FallbackCulture { get; set; } = CultureInfo.GetCultureInfo("en");
-
-        public string GetString(string resourceKey) => GetStringByCulture(resourceKey, CultureInfo.CurrentUICulture);
-
-        public string GetString(string resourceKey, string fallback) => GetStringByCulture(resourceKey, fallback, CultureInfo.CurrentUICulture);
-
-        public string GetStringByCulture(string resourceKey, CultureInfo culture)
+        public string GetString(string resourceKey)
         {
-            return GetStringByCulture(resourceKey, null, culture)
-                   ?? string.Format("[Missing text '{0}' for '{1}']", resourceKey, culture.EnglishName);
-        }
-
-        public string GetStringByCulture(string resourceKey, string fallback, CultureInfo culture)
-        {
-            if (string.IsNullOrEmpty(resourceKey))
+            var key = resourceKey.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var culture = CultureInfo.CurrentUICulture;
+            for (var c = culture; c.Name != ""; c = c.Parent)
             {
-                return fallback;
-            }
-            var normalizedKey = resourceKey.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            for (var c = culture; c != null && !Equals(c, CultureInfo.InvariantCulture); c = c.Parent)
-            {
-                var value = LoadString(normalizedKey, resourceKey, c);
+                var value = LoadString(key, resourceKey, c);
                 if (value != null)
                 {
                     return value;
                 }
             }
-            return (FallbackCulture == null ? null : LoadString(normalizedKey, resourceKey, FallbackCulture)) ?? fallback;
+            return LoadString(key, resourceKey, CultureInfo.GetCultureInfo("en"))
+                   ?? string.Format("[Missing text '{0}' for '{1}']", resourceKey, culture.EnglishName);
         }
 
         protected abstract string LoadString(string[] normalizedKey, string originalKey, CultureInfo culture);
@@ -54,23 +37,10 @@ namespace EPiServer.Framework.Localization
     {
         private readonly List<LocalizationProvider> _providers = new List<LocalizationProvider>();
 
-        public IList<LocalizationProvider> Providers => _providers;
+        public void AddProvider(LocalizationProvider provider) => _providers.Add(provider);
 
-        public void AddProvider(LocalizationProvider provider)
-        {
-            lock (_providers)
-            {
-                _providers.Add(provider);
-            }
-        }
-
-        protected override string LoadString(string[] normalizedKey, string originalKey, CultureInfo culture)
-        {
-            lock (_providers)
-            {
-                return _providers.Select(p => p.GetString(originalKey, normalizedKey, culture)).FirstOrDefault(s => s != null);
-            }
-        }
+        protected override string LoadString(string[] normalizedKey, string originalKey, CultureInfo culture) =>
+            _providers.Select(p => p.GetString(originalKey, normalizedKey, culture)).FirstOrDefault(s => s != null);
     }
 
     public abstract class LocalizationProvider : ProviderBase
@@ -81,8 +51,8 @@ namespace EPiServer.Framework.Localization
 
 namespace EPiServer.Framework.Localization.XmlResources
 {
-    // Reads every *.xml file in the folder given by the "physicalPath" setting, in the language-file format
-    // <languages><language name="English" id="en"><Translations>...; element names match case-insensitively.
+    // Reads the *.xml files in the folder given by the "physicalPath" setting, in the language-file format
+    // <languages><language name="English" id="en"><Translations>...; key parts match case-insensitively.
     public class FileXmlLocalizationProvider : LocalizationProvider
     {
         public const string PhysicalPathKey = "physicalPath";
@@ -91,26 +61,15 @@ namespace EPiServer.Framework.Localization.XmlResources
 
         public override void Initialize(string name, NameValueCollection config)
         {
-            var path = config?[PhysicalPathKey];
-            config?.Remove(PhysicalPathKey);
-            base.Initialize(name, config);
-            if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+            foreach (var file in Directory.GetFiles(config[PhysicalPathKey], "*.xml"))
             {
-                return;
-            }
-            foreach (var file in Directory.GetFiles(path, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
-            {
-                var root = XDocument.Load(file).Root;
-                if (root != null)
-                {
-                    _languages.AddRange(root.Elements().Where(e => e.Name.LocalName.Equals("language", StringComparison.OrdinalIgnoreCase)));
-                }
+                _languages.AddRange(XDocument.Load(file).Root.Elements("language"));
             }
         }
 
         public override string GetString(string originalKey, string[] normalizedKey, CultureInfo culture)
         {
-            foreach (var language in _languages.Where(l => string.Equals((string)l.Attribute("id"), culture.Name, StringComparison.OrdinalIgnoreCase)))
+            foreach (var language in _languages.Where(l => (string)l.Attribute("id") == culture.Name))
             {
                 var element = language;
                 foreach (var part in normalizedKey)

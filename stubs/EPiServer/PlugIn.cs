@@ -1,7 +1,7 @@
 // Stand-in for EPiServer CMS 11: plug-in attributes and settings, scheduled jobs and admin property controls. Plain in-memory behaviour for the add-on and the example site; not EPiServer's code.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Web.UI.WebControls;
@@ -9,15 +9,10 @@ using EPiServer.DataAbstraction;
 
 namespace EPiServer.PlugIn
 {
-    [Flags]
     public enum PlugInArea
     {
-        None = 0,
-        EditPanel = 1,
-        AdminMenu = 2,
-        AdminConfigMenu = 4,
-        ActionWindow = 8,
-        ReportMenu = 16
+        None,
+        AdminMenu
     }
 
     public abstract class PlugInAttribute : Attribute
@@ -28,14 +23,12 @@ namespace EPiServer.PlugIn
         public int SortIndex { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class GuiPlugInAttribute : PlugInAttribute
     {
         public PlugInArea Area { get; set; }
         public string Url { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class ScheduledPlugInAttribute : PlugInAttribute
     {
         public bool DefaultEnabled { get; set; }
@@ -44,56 +37,39 @@ namespace EPiServer.PlugIn
         public int IntervalLength { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Property)]
     public class PlugInPropertyAttribute : Attribute
     {
         public Type AdminControl { get; set; }
         public string AdminControlValue { get; set; } = "Text";
         public string LanguagePath { get; set; }
-        public string DisplayName { get; set; }
-        public string Description { get; set; }
     }
 
-    // In-memory store of plug-in settings: the [PlugInProperty] values per plug-in type, kept as invariant
-    // strings and converted back on AutoPopulate.
+    // In-memory store of plug-in settings: the [PlugInProperty] values per plug-in type.
     public static class PlugInSettings
     {
-        private static readonly Dictionary<Type, Dictionary<string, string>> Store = new Dictionary<Type, Dictionary<string, string>>();
+        private static readonly ConcurrentDictionary<Type, Dictionary<PropertyInfo, object>> Store = new ConcurrentDictionary<Type, Dictionary<PropertyInfo, object>>();
 
         public static event EventHandler SettingsChanged;
 
         public static bool AutoPopulate(object plugin)
         {
-            Dictionary<string, string> values;
-            lock (Store)
+            if (!Store.TryGetValue(plugin.GetType(), out var values))
             {
-                if (!Store.TryGetValue(plugin.GetType(), out values))
-                {
-                    return false;
-                }
+                return false;
             }
-            foreach (var property in Properties(plugin))
+            foreach (var value in values)
             {
-                if (values.TryGetValue(property.Name, out var text) && !(string.IsNullOrEmpty(text) && property.PropertyType.IsValueType))
-                {
-                    property.SetValue(plugin, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(text ?? string.Empty));
-                }
+                value.Key.SetValue(plugin, value.Value);
             }
             return true;
         }
 
         public static void Save(object plugin)
         {
-            lock (Store)
-            {
-                Store[plugin.GetType()] = Properties(plugin).ToDictionary(
-                    p => p.Name, p => TypeDescriptor.GetConverter(p.PropertyType).ConvertToInvariantString(p.GetValue(plugin)));
-            }
+            Store[plugin.GetType()] = plugin.GetType().GetProperties()
+                .Where(p => p.GetCustomAttribute<PlugInPropertyAttribute>() != null).ToDictionary(p => p, p => p.GetValue(plugin));
             SettingsChanged?.Invoke(null, EventArgs.Empty);
         }
-
-        private static IEnumerable<PropertyInfo> Properties(object plugin) =>
-            plugin.GetType().GetProperties().Where(p => p.CanWrite && p.GetCustomAttribute<PlugInPropertyAttribute>() != null);
     }
 }
 
@@ -101,42 +77,21 @@ namespace EPiServer.Scheduler
 {
     public abstract class ScheduledJobBase
     {
-        public event EventHandler<string> StatusChanged;
-
         public abstract string Execute();
-
-        protected void OnStatusChanged(string statusMessage) => StatusChanged?.Invoke(this, statusMessage);
     }
 }
 
 namespace EPiServer.Web.PropertyControls
 {
-    // Admin edit control: unless ShouldCreateDefaultControls() is false, CreateChildControls adds a default EditControl.
-    public abstract class PropertyControlBase<TEditControl> : CompositeControl where TEditControl : WebControl, new()
+    // Admin edit control; the add-on's controls create their EditControl in CreateChildControls.
+    public abstract class PropertyControlBase<TEditControl> : CompositeControl
     {
         public TEditControl EditControl { get; set; }
 
-        protected virtual bool ShouldCreateDefaultControls()
-        {
-            return true;
-        }
+        protected virtual bool ShouldCreateDefaultControls() => true;
 
         protected virtual void ApplyControlAttributes(WebControl control)
         {
-            if (!string.IsNullOrEmpty(CssClass))
-            {
-                control.CssClass = CssClass;
-            }
-        }
-
-        protected override void CreateChildControls()
-        {
-            if (ShouldCreateDefaultControls())
-            {
-                EditControl = new TEditControl();
-                ApplyControlAttributes(EditControl);
-                Controls.Add(EditControl);
-            }
         }
     }
 
