@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Aldalix.AutoConnect.Core.Entities;
 using Aldalix.AutoConnect.Core.Services.Contracts;
-using Aldalix.AutoConnect.Episerver11.Controllers;
 using Aldalix.AutoConnect.Episerver11.ScheduledTask;
 using EPiServer;
 using EPiServer.Core;

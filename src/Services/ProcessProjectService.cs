@@ -155,9 +155,10 @@ namespace Aldalix.AutoConnect.Episerver11.Services
             var branch = (IContent)_contentRepository.CreateLanguageBranch<ContentData>(contentLink, new LanguageSelector(language));
             if (copyCultureSpecificValues)
             {
-                foreach (var property in master.Property.Where(p => p.IsLanguageSpecific && p.Value != null))
+                var copy = ((ContentData)master).CreateWritableClone();
+                foreach (var property in copy.Property.Where(p => p.IsLanguageSpecific && p.Value != null))
                 {
-                    branch.Property[property.Name].Value = MasterValue(master, property.Name);
+                    branch.Property[property.Name].Value = property.Value;
                 }
             }
             return branch;
@@ -190,7 +191,7 @@ namespace Aldalix.AutoConnect.Episerver11.Services
 
         private static object MasterValue(IContent master, string propertyName)
         {
-            return ((ContentData)((ContentData)master).CreateWritableClone()).Property[propertyName].Value;
+            return ((ContentData)master).CreateWritableClone().Property[propertyName].Value;
         }
 
         private static void WriteValue(PropertyData property, PropertyData masterProperty, string text)
