@@ -195,8 +195,7 @@ namespace Aldalix.AutoConnect.Core.Services
         {
             try
             {
-                var result = action();
-                return result == null ? fallback : result;
+                return action();
             }
             catch (Exception e)
             {

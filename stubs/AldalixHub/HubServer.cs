@@ -8,7 +8,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -169,54 +168,40 @@ namespace AldalixHub
         private static string Translate(Project project, string name, string text)
         {
             var extension = Path.GetExtension(name).ToLowerInvariant();
-            try
+            if (extension != ".xlf" && extension != ".html")
             {
-                if (extension != ".xlf" && extension != ".xliff" && extension != ".html" && extension != ".htm")
-                {
-                    return text;
-                }
-
-                var doc = XDocument.Parse(text, LoadOptions.PreserveWhitespace);
-                if (extension.StartsWith(".xl"))
-                {
-                    var file = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "file");
-                    var mark = Mark(project, name, (string)file?.Attribute("target-language"));
-                    foreach (var source in doc.Descendants().Where(e => e.Name.LocalName == "source" && e.Parent.Name.LocalName == "trans-unit").ToList())
-                    {
-                        source.Parent.Elements(source.Name.Namespace + "target").Remove();
-                        source.AddAfterSelf(new XElement(source.Name.Namespace + "target", source.Attribute(XNamespace.Xml + "space"), new XText(mark), source.Nodes()));
-                    }
-                }
-                else
-                {
-                    var meta = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "meta" && (string)e.Attribute("name") == "target-language");
-                    var mark = Mark(project, name, (string)meta?.Attribute("content"));
-                    var body = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "body") ?? doc.Root;
-                    foreach (var node in body.DescendantNodes().OfType<XText>().Where(t => !string.IsNullOrWhiteSpace(t.Value)).ToList())
-                    {
-                        node.Value = Regex.Replace(node.Value, @"^\s*", m => m.Value + mark);
-                    }
-                }
-
-                return (doc.Declaration?.ToString() ?? "") + doc.ToString(SaveOptions.DisableFormatting);
+                return text;
             }
-            catch (XmlException)
+
+            var doc = XDocument.Parse(text, LoadOptions.PreserveWhitespace);
+            if (extension == ".xlf")
             {
-                // HTML that is no XML: every text between tags, after the body tag when there is one.
-                var start = Regex.Match(text, "<body[^>]*>", RegexOptions.IgnoreCase);
-                var at = start.Success ? start.Index + start.Length : 0;
-                return text.Substring(0, at) + Regex.Replace(text.Substring(at), @"(?<=^|>)(\s*)([^<\s][^<]*)", m => m.Groups[1].Value + Mark(project, name, null) + m.Groups[2].Value);
+                var file = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "file");
+                var mark = Mark(project, (string)file?.Attribute("target-language"));
+                foreach (var source in doc.Descendants().Where(e => e.Name.LocalName == "source" && e.Parent.Name.LocalName == "trans-unit").ToList())
+                {
+                    source.Parent.Elements(source.Name.Namespace + "target").Remove();
+                    source.AddAfterSelf(new XElement(source.Name.Namespace + "target", source.Attribute(XNamespace.Xml + "space"), new XText(mark), source.Nodes()));
+                }
             }
+            else
+            {
+                var meta = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "meta" && (string)e.Attribute("name") == "target-language");
+                var mark = Mark(project, (string)meta?.Attribute("content"));
+                var body = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "body") ?? doc.Root;
+                foreach (var node in body.DescendantNodes().OfType<XText>().Where(t => !string.IsNullOrWhiteSpace(t.Value)).ToList())
+                {
+                    node.Value = Regex.Replace(node.Value, @"^\s*", m => m.Value + mark);
+                }
+            }
+
+            return (doc.Declaration?.ToString() ?? "") + doc.ToString(SaveOptions.DisableFormatting);
         }
 
-        private static string Mark(Project project, string name, string fileLanguage)
+        private static string Mark(Project project, string fileLanguage)
         {
-            // The target language as sent that fits the file's target-language, else that the file name names, else the first.
-            var neutral = fileLanguage?.Split('-')[0];
-            var language = project.Targets.FirstOrDefault(t => string.Equals(t, fileLanguage, StringComparison.OrdinalIgnoreCase))
-                ?? project.Targets.FirstOrDefault(t => string.Equals(t.Split('-')[0], neutral, StringComparison.OrdinalIgnoreCase))
-                ?? project.Targets.FirstOrDefault(t => Regex.IsMatch(name, $"(^|[^a-zA-Z]){Regex.Escape(t)}([^a-zA-Z]|$)", RegexOptions.IgnoreCase))
-                ?? project.Targets[0];
+            // The target language as sent that the file names, else the first.
+            var language = project.Targets.FirstOrDefault(t => string.Equals(t, fileLanguage, StringComparison.OrdinalIgnoreCase)) ?? project.Targets[0];
             return $"[{language}] ";
         }
 
