@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Web.Mvc;
 using Aldalix.AutoConnect.Core.Entities;
@@ -7,7 +8,10 @@ using Aldalix.AutoConnect.Core.Services.Contracts;
 using Aldalix.AutoConnect.Episerver11.Controllers;
 using Aldalix.AutoConnect.Episerver11.ViewModels;
 using EPiServer;
+using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.DataAccess;
+using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using Xunit;
 
@@ -49,6 +53,26 @@ namespace Aldalix.AutoConnect.Tests
             var history = TestHost.Controller<ContentTranslationHistoryController>().InitializeViewModel("5");
             Assert.True(history.CanBeTranslated);
             Assert.Equal("de", history.TranslationRows.First().Language);
+        }
+
+        [Fact]
+        public void SendFormTakesTheIdFromTheQueryAndSendAddsEachContentOnce()
+        {
+            var form = (SendToTranslationViewModel)((ViewResult)TestHost.Controller<SendToTranslationController>("id=6&index=1").Index(null)).Model;
+            Assert.Equal("About us", form.CurrentContent.Name);
+
+            TestHost.Data.DeleteTranslationRows(Pending().Select(r => r.Id).ToList());
+            Send("1", "en", "de", true, "-1");
+            Assert.Equal(new[] { "1", "2", "3", "4" }, Pending().Select(r => r.ContentId).OrderBy(k => k));
+
+            var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
+            var loop = new BlockData { Name = "Loop", ContentTypeID = Example.Seed.BlockType, Language = CultureInfo.GetCultureInfo("en") };
+            var area = new ContentArea();
+            loop.Property.Add(new PropertyData("Teasers", area) { PropertyDefinitionID = 9, IsLanguageSpecific = true });
+            area.Items.Add(new ContentAreaItem { ContentLink = repository.Save(loop, SaveAction.Publish, AccessLevel.NoAccess).ToReferenceWithoutVersion() });
+            repository.Save(loop, SaveAction.Publish, AccessLevel.NoAccess);
+            Send(loop.ContentLink.ID.ToString(), "en", "sv", true, "-1");
+            Assert.Single(Pending(), r => r.Language == "sv");
         }
 
         [Fact]

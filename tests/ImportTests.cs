@@ -48,6 +48,21 @@ namespace Aldalix.AutoConnect.Tests
         }
 
         [Fact]
+        public void ContentTwiceInAProjectGoesOutOnceWithTheMasterAsSourceLanguage()
+        {
+            var twice = new TranslationProject { Name = "Twice" };
+            TestHost.SendAndClose(twice, About(), About());
+
+            var files = new Core.Services.AldalixHubService(TestHost.Hub.BaseUrl, null, "autoconnect", "hub-secret", null).GetTranslatedFiles(TestHost.Data.GetTranslationProject(twice.Id).ZaltezaProjectId);
+            Assert.Equal("en", (string)XDocument.Parse(files["6.xlf"]).Root.Elements().Single().Attribute("source-language"));
+        }
+
+        private static TranslationProjectRow About()
+        {
+            return new TranslationProjectRow { ContentId = "6", Language = "de", SourceLanguage = "", Properties = { "-1", "1" } };
+        }
+
+        [Fact]
         public void TranslationProgressPublishesTickedRowsAndSavesTheOthersAsDrafts()
         {
             TestHost.SendAndClose(new TranslationProject { Name = "To Swedish", ContactEmail = "anna@example.com" }, Start("sv", true), Teaser("sv"));

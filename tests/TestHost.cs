@@ -96,7 +96,8 @@ namespace Aldalix.AutoConnect.Tests
             foreach (var row in rows)
             {
                 row.ProjectId = project.Id;
-                row.MasterLanguage = row.SourceLanguage = "en";
+                row.MasterLanguage = "en";
+                row.SourceLanguage = row.SourceLanguage ?? "en";
                 row.Status = "marked";
             }
             Data.SaveTranslationProjectRows(rows.ToList());

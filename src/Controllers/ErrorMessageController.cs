@@ -40,6 +40,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Roles = "CmsEditors, CmsAdmins")]
         [Route("ErrorMessage/ClearLog")]
         public ActionResult ClearLog()

@@ -282,6 +282,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Route("HandleTranslations/CreateProject")]
         public ActionResult CreateProject(HandleTranslationsViewModel viewModel, string deleteAll)
         {
@@ -356,6 +357,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Route("HandleTranslations/HandleProject")]
         public ActionResult HandleProject(Guid projectId, string download, string cancel, string archive, string publish, List<string> downloadContent, string status, int pageIndex)
         {
@@ -383,16 +385,18 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                     try
                     {
                         HubProjectResponse hubProject = _aldalixHubService.GetProject(project.ZaltezaProjectId);
+                        var published = false;
 
                         // Publishing only proceeds when the hub knows the project, meaning it has
                         // an idNumber, and reports it as closed, with or without errors. Otherwise
-                        // nothing is published, but the success message is still set.
+                        // nothing is published and the publish error is shown.
                         if (downloadContent.Any() && !string.IsNullOrEmpty(hubProject.project.idNumber))
                         {
                             string projectStatus = hubProject.project.status.ToLower();
 
                             if (projectStatus == "closed" || projectStatus == "closedwitherrors")
                             {
+                                published = true;
                                 List<TranslationProjectRow> translationProjectRows = _translationDataService.GetTranslationProjectRowsForProject(project.Id);
                                 foreach (string contentId in downloadContent)
                                 {
@@ -428,7 +432,10 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                             }
                         }
 
-                        TempData["Status"] = _localizationService.GetString("/Translations/Plugin/Messages/PublishComplete");
+                        if (published)
+                            TempData["Status"] = _localizationService.GetString("/Translations/Plugin/Messages/PublishComplete");
+                        else
+                            ModelState.AddModelError("PublishError", _localizationService.GetString("/Translations/Plugin/Error/CouldNotPublish"));
 
                     }
                     catch (Exception e)
@@ -568,7 +575,8 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             return new List<string>();
         }
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         [Route("HandleTranslations/Remove")]
         public ActionResult Remove(string id, int contentPageIndex, string selectedLanguage)
         {

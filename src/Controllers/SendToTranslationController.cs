@@ -32,6 +32,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         private readonly ILanguageBranchRepository _languageBranchRepository;
         private readonly LocalizationService _localizationService;
         private List<TranslationProjectRow> _translationProjectRows;
+        private readonly HashSet<string> _checkedBlocks = new HashSet<string>();
         private readonly IContentLanguageSettingsHandler _contentLanguageSettingsHandler;
 
         public SendToTranslationController()
@@ -69,7 +70,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             
             if (string.IsNullOrEmpty(viewModel.CurrentWorkingCopy))
             {
-                var q = HttpUtility.ParseQueryString(HttpContext.Request.RawUrl);
+                var q = HttpContext.Request.QueryString;
                 var parameter = q["id"];
                 content = _contentLoader.Get<IContent>(new ContentReference(parameter));
                 viewModel.CurrentLanguage = content.Property.LanguageBranch;
@@ -119,6 +120,8 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
+        [Authorize(Roles = "CmsEditors, CmsAdmins")]
         [Route("SendToTranslation/Send")]
         public ActionResult Send(SendToTranslationViewModel model)
         {
@@ -157,7 +160,8 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                     var children = _contentLoader.GetChildren<IContent>(currentContent.ContentLink).ToList();
                     if (children.Any())
                     {
-                        _translationProjectRows.AddRange(children.Select(c => new TranslationProjectRow {ContentId = c.ContentLink.ID.ToString()}));
+                        _translationProjectRows.AddRange(children.Where(c => _translationProjectRows.All(t => t.ContentId != c.ContentLink.ID.ToString()))
+                            .Select(c => new TranslationProjectRow {ContentId = c.ContentLink.ID.ToString()}));
                     }                    
                 }
             }
@@ -400,8 +404,11 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                         }
                         sortOrder++;
 
-                        var content = _contentLoader.Get<IContent>(contentAreaContent.ContentLink);
-                        CheckForContentAreas(content);
+                        if (_checkedBlocks.Add(translationProjectRow.ContentId))
+                        {
+                            var content = _contentLoader.Get<IContent>(contentAreaContent.ContentLink);
+                            CheckForContentAreas(content);
+                        }
                     }
                 }
             }

@@ -14,8 +14,7 @@ namespace Aldalix.AutoConnect.Episerver11.Helpers
         {
             try
             {
-                // No mail is sent when all four lists are empty; projectFailed only gates sending
-                // and never adds a section to the body.
+                // No mail is sent when all four lists are empty.
                 if (publishedContent.Any() || savedContent.Any() || errorContent.Any() || projectFailed.Any())
                 {
                     var emailBody = new System.Text.StringBuilder();
@@ -36,6 +35,11 @@ namespace Aldalix.AutoConnect.Episerver11.Helpers
                     {
                         emailBody.Append("<p><h3>" + localizationService.GetString("/Translations/TranslationProgress/ErrorContent") + "</h3></p>");
                         emailBody.Append("<p>" + string.Join("<br />", errorContent) + "</p>");
+                    }
+                    if (projectFailed.Any())
+                    {
+                        emailBody.Append("<p><h3>" + localizationService.GetString("/Translations/TranslationProgress/ProjectFailed") + "</h3></p>");
+                        emailBody.Append("<p>" + string.Join("<br />", projectFailed) + "</p>");
                     }
 
                     var mailTo = project.ContactEmail;

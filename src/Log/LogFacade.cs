@@ -29,8 +29,8 @@ namespace Aldalix.AutoConnect.Episerver11.Log
                 case LogLevel.Debug:
                     if (log.IsDebugEnabled)
                     {
-                        // The exception is passed to log4net only for Warn and Error. For Debug,
-                        // Info and Fatal it is dropped.
+                        // The exception is passed to log4net only for Warn, Error and Fatal. For
+                        // Debug and Info it is dropped.
                         log.Debug(value);
                     }
                     break;
@@ -61,7 +61,7 @@ namespace Aldalix.AutoConnect.Episerver11.Log
                 case LogLevel.Fatal:
                     if (log.IsFatalEnabled)
                     {
-                        log.Fatal(value);
+                        log.Fatal(value, ex);
                     }
                     break;
                 default:

@@ -216,7 +216,7 @@ namespace Aldalix.AutoConnect.Episerver11.ScheduledTask
                         var url = _baseUrl + PageEditing.GetEditUrlForLanguage(new ContentReference(projectRow.ContentId),
                                                                                 projectRow.Language);
 
-                        var xliffDocument = new XliffWriter(_log).Create(projectRow.SourceLanguage,
+                        var xliffDocument = new XliffWriter(_log).Create(sourceLanguage,
                                                                          LanguageHelper.GetMatchingTargetLanguageCode(projectRow.Language),
                                                                          projectRow.ContentId,
                                                                          contentData,
@@ -232,17 +232,17 @@ namespace Aldalix.AutoConnect.Episerver11.ScheduledTask
 
                             if (xliffDocument.XliffDocument != null)
                             {
-                                // XLIFF documents are keyed by content ID, so two rows with the
-                                // same content ID make Add throw.
-                                xliffData.Add(projectRow.ContentId, xliffDocument.XliffDocument);
+                                // XLIFF documents are keyed by content ID, so a second row of the
+                                // same content replaces the first one's document.
+                                xliffData[projectRow.ContentId] = xliffDocument.XliffDocument;
                             }
 
                             if (xliffDocument.HtmlDocuments.Any())
                             {
                                 foreach (var htmlDocument in xliffDocument.HtmlDocuments)
                                 {
-                                    // Add throws when two rows produce the same HTML key.
-                                    htmlData.Add(htmlDocument.Key, htmlDocument.Value);
+                                    // A second row of the same content replaces the same HTML key.
+                                    htmlData[htmlDocument.Key] = htmlDocument.Value;
                                 }
                             }
                         }

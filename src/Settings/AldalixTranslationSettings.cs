@@ -111,18 +111,20 @@ namespace Aldalix.AutoConnect.Episerver11.Settings
 
         /// <summary>
         /// The null check and the assignment are not locked, so two threads can both create an
-        /// instance. AutoPopulate runs on every read, so values are reloaded each time.
+        /// instance. The instance is read once, so a save that drops it meanwhile does not hand
+        /// out null. AutoPopulate runs on every read, so values are reloaded each time.
         /// </summary>
         public static AldalixTranslationSettings Instance
         {
             get
             {
-                if (_instance == null)
+                var instance = _instance;
+                if (instance == null)
                 {
-                    _instance = new AldalixTranslationSettings();
+                    instance = _instance = new AldalixTranslationSettings();
                 }
-                PlugInSettings.AutoPopulate(_instance);
-                return _instance;
+                PlugInSettings.AutoPopulate(instance);
+                return instance;
             }
         }
     }

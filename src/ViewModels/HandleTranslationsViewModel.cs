@@ -125,9 +125,9 @@ namespace Aldalix.AutoConnect.Episerver11.ViewModels
             }
             if (propertyDefinition != null)
             {
-                // The definition is added even when it was already found in Properties, so the
-                // list gains a duplicate on every hit.
-                Properties.Add(propertyDefinition);
+                // A definition loaded from the repository is added to Properties for later calls.
+                if (!Properties.Contains(propertyDefinition))
+                    Properties.Add(propertyDefinition);
                 return propertyDefinition.TranslateDisplayName();
             }
             return string.Empty;
