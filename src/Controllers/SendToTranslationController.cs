@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using System.Web;
 using System.Web.Mvc;
 using EPiServer.Core.Html.StringParsing;
 using Aldalix.AutoConnect.Episerver11.Extentions;
