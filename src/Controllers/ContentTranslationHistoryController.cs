@@ -33,12 +33,12 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             _localizationService = ServiceLocator.Current.GetInstance<LocalizationService>();
             _languageBranchRepository = ServiceLocator.Current.GetInstance<ILanguageBranchRepository>();
             _translationDataService = ServiceLocator.Current.GetInstance<ITranslationDataService>();
-            var profil = EPiServerProfile.Current;
-            if (!string.IsNullOrEmpty(profil?.Language))
+            var profile = EPiServerProfile.Current;
+            if (!string.IsNullOrEmpty(profile?.Language))
             {
                 // The editor's profile language sets the UI culture before any action runs, so
                 // localized strings such as the heading follow the editor's own language.
-                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(profil.Language);
+                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(profile.Language);
             }
         }
 
@@ -46,7 +46,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
         /// Only members of CmsEditors or CmsAdmins may open the page; other users are refused
         /// before any content is loaded.
         /// </summary>
-        [AuthorizeAttribute(Roles = "CmsEditors, CmsAdmins")]
+        [Authorize(Roles = "CmsEditors, CmsAdmins")]
         [Route("ContentTranslationHistory/Index")]
         public ActionResult Index(string contentId, int index = 1)
         {

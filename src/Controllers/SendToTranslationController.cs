@@ -187,7 +187,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             var projectRows = new List<TranslationProjectRow>();
             UpdateRows(model, projectRows, 0, excludeContentTypeIds);
             
-            var existingProjoectRows = _translationProjectRows.Count;
+            var existingProjectRows = _translationProjectRows.Count;
             for (int index = 0; index < _translationProjectRows.Count; index++)
             {
                 var tr = _translationProjectRows[index];
@@ -218,9 +218,9 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                     CheckForLocalBlocks(currentContent, selectedProperties);   
                 }
             }
-            if (_translationProjectRows.Count > existingProjoectRows)
+            if (_translationProjectRows.Count > existingProjectRows)
             {
-                UpdateRows(model, projectRows, existingProjoectRows, excludeContentTypeIds);
+                UpdateRows(model, projectRows, existingProjectRows, excludeContentTypeIds);
             }
             
             _translationDataService.SaveTranslationProjectRows(projectRows);
@@ -254,7 +254,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                         }
                     }
 
-                    foreach (var chosenLangauge in model.ChoosenLanguages)
+                    foreach (var chosenLanguage in model.ChoosenLanguages)
                     {
                         var translation = new TranslationProjectRow
                         {
@@ -265,7 +265,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                             Properties = selectedProperties,
                             MasterLanguage = model.CurrentLanguage,                            
                             SourceLanguage = model.SourceLanguage,
-                            Language = chosenLangauge,
+                            Language = chosenLanguage,
                             Status = "marked",
                             User = User.Identity.Name,
                             BlockPlaceholders = tr.BlockPlaceholders

@@ -67,7 +67,7 @@ namespace Aldalix.AutoConnect.Episerver11.Settings.Controls
             ApplyControlAttributes(EditControl);
             EditControl.RepeatColumns = 3;
             EditControl.Style[@"display"] = @"inline";
-            var tabs = _contentTypeRepository.List();
+            var contentTypes = _contentTypeRepository.List();
             var values = new List<string>();
             // Null or empty stored values leave every box unchecked.
             if (!string.IsNullOrEmpty(_value))
@@ -77,10 +77,10 @@ namespace Aldalix.AutoConnect.Episerver11.Settings.Controls
 
             // Sorted by localized name. Matching is by exact id string, so ids in the stored value
             // must not contain spaces.
-            foreach (var t in tabs.OrderBy(t => t.LocalizedName))
+            foreach (var contentType in contentTypes.OrderBy(t => t.LocalizedName))
             {
-                var tab = new ListItem(t.LocalizedName, t.ID.ToString()) { Selected = values.Contains(t.ID.ToString()) };
-                EditControl.Items.Add(tab);
+                var item = new ListItem(contentType.LocalizedName, contentType.ID.ToString()) { Selected = values.Contains(contentType.ID.ToString()) };
+                EditControl.Items.Add(item);
             }
 
             Controls.Add(EditControl);

@@ -58,8 +58,8 @@ namespace Aldalix.AutoConnect.Episerver11.Settings.Controls
             foreach (var specialization in _specializations)
             {
                 // Preselects by exact, case-sensitive name match against the stored value.
-                var contentType = new ListItem(specialization.localizedname, specialization.name) { Selected = (_value == specialization.name) };
-                EditControl.Items.Add(contentType);
+                var item = new ListItem(specialization.localizedname, specialization.name) { Selected = (_value == specialization.name) };
+                EditControl.Items.Add(item);
             }
 
             Controls.Add(EditControl);
