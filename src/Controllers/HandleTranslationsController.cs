@@ -69,7 +69,7 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             _contentRepository = ServiceLocator.Current.GetInstance<IContentRepository>();
             _contentVersionRepository = ServiceLocator.Current.GetInstance<IContentVersionRepository>();
             var settings = AldalixTranslationSettings.Instance;
-            _aldalixHubService = new AldalixHubService(AldalixTranslationSettings.Instance.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
+            _aldalixHubService = new AldalixHubService(settings.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
 
             // Set UI culture to the language of the current user's profile
             var profile = EPiServer.Personalization.EPiServerProfile.Current;

@@ -105,7 +105,6 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
             }
             viewModel.CurrentLanguageName = langSourceSelected.Name;
             viewModel.CurrentContent = content;
-            viewModel.ContentId = viewModel.ContentId;
             viewModel.Properties = properties;
             viewModel.Languages = languages.Select(x => new SelectListItem
             {
@@ -113,7 +112,6 @@ namespace Aldalix.AutoConnect.Episerver11.Controllers
                 Text = x.Name,
                 Value = x.LanguageID
             });
-            viewModel.Index = viewModel.Index;
             viewModel.HistoryHeading = historyHeading;
             viewModel.IsCatalogContent = false;
         }

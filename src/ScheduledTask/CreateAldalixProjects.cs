@@ -57,7 +57,7 @@ namespace Aldalix.AutoConnect.Episerver11.ScheduledTask
                 ServiceLocator.Current.GetInstance<LocalizationService>();
 
             var settings = AldalixTranslationSettings.Instance;
-            _aldalixHubService = new AldalixHubService(AldalixTranslationSettings.Instance.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
+            _aldalixHubService = new AldalixHubService(settings.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
 
             _translationDataService = ServiceLocator.Current.GetInstance<ITranslationDataService>();
             _errorMessageService = ServiceLocator.Current.GetInstance<IErrorMessageService>();
@@ -308,7 +308,7 @@ namespace Aldalix.AutoConnect.Episerver11.ScheduledTask
                 {
                     // The exception is logged, stored with its stack trace, and added to the job's
                     // result text.
-                    _log.AddLogentry(LogLevel.Error, $"Error while creating Aldalix project: ", ex);
+                    _log.AddLogentry(LogLevel.Error, "Error while creating Aldalix project: ", ex);
                     _errorMessageService.SaveErrorMessage("Error while creating Aldalix project " + project.Name, ex.Message, ex.StackTrace);
                     _errorMessages.Add($"Error while creating Aldalix project: {ex.Message}");
                 }

@@ -64,7 +64,7 @@ namespace Aldalix.AutoConnect.Episerver11.Services
             var settings = AldalixTranslationSettings.Instance;
             // The hub client is built from the settings values current at construction. Changing
             // the settings later does not affect an existing instance.
-            _aldalixHubService = new AldalixHubService(AldalixTranslationSettings.Instance.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
+            _aldalixHubService = new AldalixHubService(settings.AldalixUrl, settings.ServiceName, settings.Username, settings.Password, _log);
         }
 
         /// <summary>
